@@ -1,0 +1,106 @@
+using DsEtlPlus.DSC;
+using Microsoft.Data.SqlClient;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+namespace galralix.tools.lib
+{
+    public class DSCViewObject
+    {
+        [JsonProperty("ViewName")]
+        public string ViewName { get; set; }
+
+        [JsonProperty("SchemaName")]
+        public string SchemaName { get; set; }
+
+        [JsonProperty("ViewDefinition")]
+        public string ViewDefinition { get; set; }
+
+        [JsonProperty("UpdateAt")]
+        public DateTime UpdateAt { get; set; }
+
+        public static string GetView(string connectionString, string query, int TTimeout = 0)
+        {
+            List<DSCViewObject> dSCViewObjects = new List<DSCViewObject>();
+            // startTime is recorded but never read.
+            DateTime startTime = DateTime.Now;
+
+            try
+            {
+                try
+                {
+                    using (SqlConnection connMySQL = new SqlConnection(connectionString))
+                    {
+                        connMySQL.Open();
+
+                        using (SqlCommand command = new SqlCommand(query, connMySQL))
+                        {
+                            // A timeout of 0 means the command waits indefinitely.
+                            command.CommandTimeout = TTimeout;
+                            using (SqlDataReader datareader = command.ExecuteReader())
+                            {
+                                while (datareader.Read())
+                                {
+                                    DSCViewObject viewObject = new DSCViewObject
+                                    {
+                                        ViewName = datareader["viewname"].ToString(),
+                                        SchemaName = datareader["schemaname"].ToString(),
+                                        ViewDefinition = datareader["viewdefinition"].ToString(),
+                                        UpdateAt = DateTime.Parse(datareader["updateat"].ToString()),
+                                    };
+
+                                    dSCViewObjects.Add(viewObject);
+                                }
+
+                                // An empty result is reported as an error JSON rather than as an
+                                // empty array, so callers must check for the error shape.
+                                if (dSCViewObjects.Count == 0)
+                                {
+                                    return GetJsonError(new Exception("No records found"));
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    return GetJsonError(ex);
+                }
+
+                string jsonData = JsonConvert.SerializeObject(dSCViewObjects);
+                return jsonData;
+            }
+            catch (Exception ex)
+            {
+                return GetJsonError(ex);
+            }
+        }
+
+
+        public static string GetJsonError(Exception ex)
+        {
+            // Every failure, including connection and parse errors, is reported under the same "DW
+            // View 404" label with code -1.
+            return JsonConvert.SerializeObject(new ReturnErrorObject
+            {
+                JsonReturn = string.Format("[DS ERROR: DW View 404,{0}] {1}", DSToolkitBase.LineNumber(), ex.Message),
+                Code = "-1"
+            });
+        }
+
+        public static string CreateReturnJson(string viewname, string schemaname, string viewdefinition, DateTime updateat)
+        {
+            var jsonData = JsonConvert.SerializeObject(new DSCViewObject
+            {
+                ViewName = viewname,
+                SchemaName = schemaname,
+                ViewDefinition = viewdefinition,
+                UpdateAt = updateat
+            });
+
+            return jsonData;
+        }
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace galralix.tools.lib
+{
+    public class DSDesignBase
+    {
+        public DSDesignBase() { }
+    }
+}
