@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using DsEtlPlus.DSC;
 
 namespace ds.tools.lib
 {

@@ -1,4 +1,5 @@
 using DsEtlPlus.DSC;
+using ds.tools.lib;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using System;

@@ -1,4 +1,5 @@
 using DsEtlPlus.DSC;
+using ds.tools.lib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -224,7 +225,7 @@ namespace galralix.tools.lib
             return galralix;
         }
 
-        public static long? KillJob(string connectionString, int? entityKey, string entityID, int? jobKey, Dictionary<int, DSWindowsDevice> deviceDic, int? agentDeviceKeyMaster)
+        public static long? KillJob(string connectionString, int? entityKey, string entityID, int? jobKey, Dictionary<int, DSAgentDevice> deviceDic, int? agentDeviceKeyMaster)
         {
             string entityIDSql = entityID?.Replace("'", "''");
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using ds.tools.lib;
 
 namespace galralix.tools.lib
 {
