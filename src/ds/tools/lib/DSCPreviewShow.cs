@@ -101,8 +101,8 @@ namespace ds.tools.lib
                     #endregion
                     #region ODBC
                     case DataSource_Type.ODBC:
-                        // The ODBC rewrite turns TOP(n) into LIMIT n; the TOP(100) prefix added
-                        // below is then adjusted again by the retry loop.
+                        // The ODBC rewrite moves TOP(n) to LIMIT n at the end; the TOP(100) prefix
+                        // added below is then adjusted again by the retry loop.
                         query = AdjustQueryForDbType(query, dbType);
 
                         if (!string.IsNullOrEmpty(connectionString))
@@ -259,7 +259,7 @@ namespace ds.tools.lib
                                     query = query.Substring(6).Trim();
                                     if (query.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        query = query.Trim();
+                                        query = "SELECT " + query;
                                     }
                                     else
                                     {
@@ -297,7 +297,7 @@ namespace ds.tools.lib
                                     query = query.Substring(6).Trim();
                                     if (query.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        query = query.Trim();
+                                        query = "SELECT " + query;
                                     }
                                     else
                                     {
@@ -454,7 +454,7 @@ namespace ds.tools.lib
                                     // the LIMIT 100 suffix from being added.
                                     if (query.Contains("LIMIT"))
                                     {
-                                        query = query.Trim();
+                                        query = "SELECT " + query;
                                     }
                                     else
                                     {
@@ -503,8 +503,8 @@ namespace ds.tools.lib
             switch (dbType)
             {
                 case DataSource_Type.ODBC:
-                    // Use regex to replace TOP(number) with LIMIT number
-                    return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match => $"LIMIT {match.Groups[1].Value}", RegexOptions.IgnoreCase);
+                    // TOP(number) => LIMIT number at the end
+                    return MoveTopToLimit(query);
 
                 case DataSource_Type.ODATA:
                     return query;
@@ -517,7 +517,7 @@ namespace ds.tools.lib
                     return query;
 
                 case DataSource_Type.POSTGRES:
-                    return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match => $"LIMIT {match.Groups[1].Value}", RegexOptions.IgnoreCase).Replace("[", "\"").Replace("]", "\"");
+                    return MoveTopToLimit(query).Replace("[", "\"").Replace("]", "\"");
 
                 case DataSource_Type.GSHEET:
                     return query;
@@ -525,7 +525,7 @@ namespace ds.tools.lib
                 case DataSource_Type.MYSQL:
                 case DataSource_Type.MARIADB:
 
-                    return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match => $"LIMIT {match.Groups[1].Value}", RegexOptions.IgnoreCase).Replace("[", "`").Replace("]", "`");
+                    return MoveTopToLimit(query).Replace("[", "`").Replace("]", "`");
 
                 case DataSource_Type.ORACLE:
                     // TOP(2) =>  WHERE ROWNUM <= 2
@@ -543,8 +543,8 @@ namespace ds.tools.lib
                 case DataSource_Type.CLICKUP:
                     return query;
                 case DataSource_Type.SQLITE:
-                    // TOP(2) =>  limit 2
-                    return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match => $"LIMIT {match.Groups[1].Value}", RegexOptions.IgnoreCase);
+                    // TOP(2) =>  LIMIT 2 at the end
+                    return MoveTopToLimit(query);
 
                 case DataSource_Type.Extract_API:
                     return query;
@@ -552,6 +552,16 @@ namespace ds.tools.lib
                 default:
                     return query;
             }
+        }
+
+        /// <summary>
+        /// Removes the first TOP(n) and appends " LIMIT n", the form of PostgreSQL, MySQL/MariaDB
+        /// and SQLite; e.g. "SELECT TOP(5) a FROM t" becomes "SELECT  a FROM t LIMIT 5".
+        /// </summary>
+        private static string MoveTopToLimit(string query)
+        {
+            Match top = Regex.Match(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
+            return top.Success ? query.Remove(top.Index, top.Length) + $" LIMIT {top.Groups[1].Value}" : query;
         }
 
         /// <summary>
@@ -569,9 +579,7 @@ namespace ds.tools.lib
             }
             else if (query.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
             {
-                // Substring counts from the untrimmed start, so leading whitespace before SELECT
-                // would cut the wrong characters.
-                return $"SELECT TOP(100) {query.Substring(6).Trim()}";
+                return $"SELECT TOP(100) {query.TrimStart().Substring(6).Trim()}";
             }
             return query;
         }
