@@ -128,9 +128,7 @@ namespace ds.tools.lib
                 try
                 {
 
-                    // The added backslash means the path is only well formed on Windows;
-                    // Path.Combine keeps a single separator here.
-                    using (System.IO.StreamReader r = new System.IO.StreamReader(System.IO.Path.Combine(cad.ApplicationFolderPath + @"\", fileConf)))
+                    using (System.IO.StreamReader r = new System.IO.StreamReader(System.IO.Path.Combine(cad.ApplicationFolderPath, fileConf)))
                     {
                         // Decryption happens inside the read; any exception from it is swallowed
                         // and leaves poJson null.

@@ -47,8 +47,9 @@ namespace galralix.tools.lib
         {
             if (node?.Expression != null)
             {
-                // Obtém o alias se existir, caso contrário usa o nome da coluna diretamente
-                string columnName = node.ColumnName?.Value ?? node.Expression.ToString();
+                // Obtém o alias se existir, caso contrário usa o texto da coluna diretamente
+                string columnName = node.ColumnName?.Value ?? string.Concat(node.Expression.ScriptTokenStream
+                    .Skip(node.Expression.FirstTokenIndex).Take(node.Expression.LastTokenIndex - node.Expression.FirstTokenIndex + 1).Select(t => t.Text));
                 Columns.Add(columnName);
             }
         }
