@@ -75,7 +75,7 @@ namespace Tools.Tests
         public void Sqlite_AddsLimitHundredUnlessTheQueryHasOne()
         {
             Assert.Equal(100, Rows(DSCPreviewShow.GetData(DataSource_Type.SQLITE, Sqlite, "SELECT a FROM t"), "1").Rows.Count);
-            Assert.Equal(5, Rows(DSCPreviewShow.GetData(DataSource_Type.SQLITE, Sqlite, "SELECT a FROM t LIMIT 5"), "1").Rows.Count);
+            Assert.Equal(5, Rows(DSCPreviewShow.GetData(DataSource_Type.SQLITE, Sqlite, " \nSELECT a FROM t LIMIT 5"), "1").Rows.Count);
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace ds.tools.lib
                                     // Assumes the query begins with a six-letter keyword such as
                                     // SELECT; a shorter query throws here and is returned as an
                                     // error.
-                                    string originalQuery = query.Substring(6).Trim();
+                                    string originalQuery = query.TrimStart().Substring(6).Trim();
                                     if (!originalQuery.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         query = $"SELECT TOP(100) {originalQuery}";
@@ -253,10 +253,9 @@ namespace ds.tools.lib
                                 using (OleDbConnection connection = new OleDbConnection(connectionString))
                                 {
                                     connection.Open();
-                                    // Drops the first six characters, expected to be SELECT, so
-                                    // TOP 100 can be inserted; a query that already has TOP keeps
-                                    // its own value.
-                                    query = query.Substring(6).Trim();
+                                    // Drops the leading SELECT so TOP 100 can be inserted; a query that
+                                    // already has TOP keeps its own value.
+                                    query = query.TrimStart().Substring(6).Trim();
                                     if (query.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         query = "SELECT " + query;
@@ -294,7 +293,7 @@ namespace ds.tools.lib
                                 using (OleDbConnection connection = new OleDbConnection(connectionString))
                                 {
                                     connection.Open();
-                                    query = query.Substring(6).Trim();
+                                    query = query.TrimStart().Substring(6).Trim();
                                     if (query.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         query = "SELECT " + query;
@@ -418,7 +417,7 @@ namespace ds.tools.lib
                                     connection.Open();
                                     // ClickUp is read through SqlConnection, so it gets the SQL
                                     // Server TOP(100) form.
-                                    string originalQuery = query.Substring(6).Trim();
+                                    string originalQuery = query.TrimStart().Substring(6).Trim();
                                     if (!originalQuery.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
                                         query = $"SELECT TOP(100) {originalQuery}";
@@ -449,7 +448,7 @@ namespace ds.tools.lib
                                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                                 {
                                     connection.Open();
-                                    query = query.Substring(6).Trim();
+                                    query = query.TrimStart().Substring(6).Trim();
                                     // Any occurrence of LIMIT, even inside a name or string, stops
                                     // the LIMIT 100 suffix from being added.
                                     if (query.Contains("LIMIT"))
@@ -528,18 +527,8 @@ namespace ds.tools.lib
                     return MoveTopToLimit(query).Replace("[", "`").Replace("]", "`");
 
                 case DataSource_Type.ORACLE:
-                    // TOP(2) =>  WHERE ROWNUM <= 2
-                    if (Regex.IsMatch(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase))
-                    {
-                        // Example: "SELECT TOP(2) a FROM t" becomes "SELECT WHERE ROWNUM <= 2 a
-                        // FROM t"; only the TOP token is swapped.
-                        return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match =>
-                        {
-                            int top = int.Parse(match.Groups[1].Value);
-                            return $"WHERE ROWNUM <= {top}";
-                        }, RegexOptions.IgnoreCase);
-                    }
-                    return query;
+                    // TOP(2) =>  SELECT * FROM (query without TOP) WHERE ROWNUM <= 2
+                    return MoveTopToLimit(query, "SELECT * FROM ({0}) WHERE ROWNUM <= {1}");
                 case DataSource_Type.CLICKUP:
                     return query;
                 case DataSource_Type.SQLITE:
@@ -556,12 +545,13 @@ namespace ds.tools.lib
 
         /// <summary>
         /// Removes the first TOP(n) and appends " LIMIT n", the form of PostgreSQL, MySQL/MariaDB
-        /// and SQLite; e.g. "SELECT TOP(5) a FROM t" becomes "SELECT  a FROM t LIMIT 5".
+        /// and SQLite; e.g. "SELECT TOP(5) a FROM t" becomes "SELECT  a FROM t LIMIT 5". Oracle
+        /// passes its own form, where {0} is the query without TOP(n) and {1} is n.
         /// </summary>
-        private static string MoveTopToLimit(string query)
+        private static string MoveTopToLimit(string query, string form = "{0} LIMIT {1}")
         {
             Match top = Regex.Match(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
-            return top.Success ? query.Remove(top.Index, top.Length) + $" LIMIT {top.Groups[1].Value}" : query;
+            return top.Success ? string.Format(form, query.Remove(top.Index, top.Length), top.Groups[1].Value) : query;
         }
 
         /// <summary>

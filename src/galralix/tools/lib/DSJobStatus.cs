@@ -345,17 +345,17 @@ namespace galralix.tools.lib
             }
             else
             {
-                // With no entity key both keys render as empty text in the VALUES list.
+                // With no entity key, a null key is written as NULL in the VALUES list.
                 MetadataSystemBase.ExecuteScalar($@"
 				  Insert into [AgentProtocol]
 						  ([Entity_Key],[EntityID]
 							  ,[RequestCode] ,[RequestCommand]
 							  ,[ReceivedAt_DT],[UpdatedAt],[CreatedAt],[LastRun_DT],[NextRun_DT],[ProcessRunID]
 							  ,[AgentDevice_Key],[Status],[Enabled],[LineOwnerID])
-						  VALUES ({entityKey},'{entityIDSql}'
+						  VALUES ({entityKey?.ToString() ?? "NULL"},'{entityIDSql}'
 							  ,8,'-k'
 							  ,Getdate(),Getdate(),Getdate(),Getdate(),Getdate(),null
-							  ,{agentDeviceKeyMaster},0, 1,'{DSConstantArea.OwnerId}')", connectionString);
+							  ,{agentDeviceKeyMaster?.ToString() ?? "NULL"},0, 1,'{DSConstantArea.OwnerId}')", connectionString);
                 return 1L;
             }
         }
