@@ -83,6 +83,7 @@ namespace Tools.Tests
         {
             DataTable rows = Rows(DSCPreviewShow.GetData(DataSource_Type.ODBC, Odbc, "SELECT a FROM [t]"), "1");
             Assert.Equal(100, rows.Rows.Count);
+            Assert.Equal(100, Rows(DSCPreviewShow.GetData(DataSource_Type.ODBC, Odbc, "SELECT TOP(100) a FROM t"), "1").Rows.Count);
         }
 
         [Theory]

@@ -101,8 +101,10 @@ namespace ds.tools.lib
                     #endregion
                     #region ODBC
                     case DataSource_Type.ODBC:
-                        // The ODBC rewrite moves TOP(n) to LIMIT n at the end; the TOP(100) prefix
-                        // added below is then adjusted again by the retry loop.
+                        // The ODBC rewrite takes TOP(n) out; n, or else 100, is the limit of the
+                        // TOP prefix added below, which the retry loop then adjusts.
+                        Match odbcTop = Regex.Match(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
+                        string limit = odbcTop.Success ? odbcTop.Groups[1].Value : "100";
                         query = AdjustQueryForDbType(query, dbType);
 
                         if (!string.IsNullOrEmpty(connectionString))
@@ -126,7 +128,7 @@ namespace ds.tools.lib
                                     string originalQuery = query.TrimStart().Substring(6).Trim();
                                     if (!originalQuery.StartsWith("TOP ", StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        query = $"SELECT TOP(100) {originalQuery}";
+                                        query = $"SELECT TOP({limit}) {originalQuery}";
                                     }
 
                                     using (OdbcCommand command = new OdbcCommand("", connection))
@@ -168,7 +170,7 @@ namespace ds.tools.lib
                                             {
                                                 
                                                 // Each failure applies the next rewrite in order:
-                                                // TOP(100), then TOP 100, then LIMIT 100, then no
+                                                // TOP(limit), then TOP limit, then LIMIT limit, then no
                                                 // limit, then brackets removed. After the fifth
                                                 // failure the last error is rethrown and returned as
                                                 // JSON.
@@ -176,26 +178,26 @@ namespace ds.tools.lib
                                                 switch (tryTime)
                                                 {
                                                     case 1:
-                                                        // Change TOP(100) to TOP 100
-                                                        if (query.Contains("TOP(100)"))
+                                                        // Change TOP(limit) to TOP limit
+                                                        if (query.Contains($"TOP({limit})"))
                                                         {
-                                                            query = query.Replace("TOP(100)", "TOP 100 ");
+                                                            query = query.Replace($"TOP({limit})", $"TOP {limit} ");
                                                         }
                                                         break;
                                                     case 2:
-                                                        // Change TOP 100  to  LIMIT 100
-                                                        if (query.Contains("TOP 100 "))
+                                                        // Change TOP limit  to  LIMIT limit
+                                                        if (query.Contains($"TOP {limit} "))
                                                         {
                                                             // Example: "SELECT TOP 100 a FROM t" becomes "SELECT
                                                             // a FROM t LIMIT 100".
-                                                            query = query.Replace("TOP 100 ", " ") + " LIMIT 100";
+                                                            query = query.Replace($"TOP {limit} ", " ") + $" LIMIT {limit}";
                                                         }
                                                         break;
                                                     case 3:
-                                                        // Change LIMIT 100 to Remove LIMIT 100
-                                                        if (query.Contains(" LIMIT 100"))
+                                                        // Change LIMIT limit to Remove LIMIT limit
+                                                        if (query.Contains($" LIMIT {limit}"))
                                                         {
-                                                            query = query.Replace(" LIMIT 100", " ");
+                                                            query = query.Replace($" LIMIT {limit}", " ");
                                                         }
                                                         break;
                                                     case 4:
@@ -222,8 +224,7 @@ namespace ds.tools.lib
 
                                             // If filling fails, it retries once with brackets
                                             // blanked out, except for errors mentioning ACCESS;
-                                            // any other fill error is dropped and an empty table
-                                            // is returned.
+                                            // any other fill error is returned as an error.
                                             if (query.Contains("[") && !ex.Message.ToUpper().Contains("ACCESS"))
                                             {
                                                 command.CommandText = query.Replace("[", " ").Replace("]", " ");
@@ -231,6 +232,10 @@ namespace ds.tools.lib
                                                 {
                                                     adapter.Fill(dataTable);
                                                 }
+                                            }
+                                            else
+                                            {
+                                                throw;
                                             }
                                         }
                                     }
@@ -502,8 +507,8 @@ namespace ds.tools.lib
             switch (dbType)
             {
                 case DataSource_Type.ODBC:
-                    // TOP(number) => LIMIT number at the end
-                    return MoveTopToLimit(query);
+                    // TOP(number) is taken out; GetData puts number in each form it tries
+                    return MoveTopToLimit(query, "{0}");
 
                 case DataSource_Type.ODATA:
                     return query;
@@ -546,7 +551,7 @@ namespace ds.tools.lib
         /// <summary>
         /// Removes the first TOP(n) and appends " LIMIT n", the form of PostgreSQL, MySQL/MariaDB
         /// and SQLite; e.g. "SELECT TOP(5) a FROM t" becomes "SELECT  a FROM t LIMIT 5". Oracle
-        /// passes its own form, where {0} is the query without TOP(n) and {1} is n.
+        /// and ODBC pass their own form, where {0} is the query without TOP(n) and {1} is n.
         /// </summary>
         private static string MoveTopToLimit(string query, string form = "{0} LIMIT {1}")
         {
