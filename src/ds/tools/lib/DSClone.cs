@@ -42,7 +42,7 @@ namespace ds.tools.lib
 			FROM [DataSource]
 			WHERE Entity_Key = @DS_EtryOld_Key AND [DataSource_Key] = @DS_DSOLD_Key
 
-			SELECT @DS_DSNEW_Key = IDENT_CURRENT('[DataSource]')
+			SELECT @DS_DSNEW_Key = SCOPE_IDENTITY()
 
 			IF (@DS_DSNEW_Key <> @DS_base_Key)
 			BEGIN
@@ -51,7 +51,7 @@ namespace ds.tools.lib
 
 			    SELECT @MStatementID = ISNULL(MAX(StatementID), 0)
 			    FROM [Statement]
-			    WHERE Entity_Key = @DS_EtryOld_Key AND VersionSequential = 0 AND Enabled = 1
+			    WHERE Entity_Key = @DS_EtryOld_Key AND VersionSequential = 0
 
 			    DECLARE DSDWExcute CURSOR FOR
 			        SELECT [StatementID]
@@ -158,7 +158,7 @@ namespace ds.tools.lib
             FROM [Entity] 
             WHERE Entity_Key = @DS_EtryOld_Key
 
-            SELECT @DS_EtryNEW_Key = IDENT_CURRENT('[Entity]')
+            SELECT @DS_EtryNEW_Key = SCOPE_IDENTITY()
 
             INSERT INTO [zEntityAttribute]
                 ([EntityID]
@@ -314,7 +314,7 @@ namespace ds.tools.lib
                        ,[DelimiterRightChar],[DelimiterTableName],[DelimiterColumnName],[GSpredsheetID],[SchemaName],[MetadataDictionary],GetDate(),[AuthenticationType], 1 as TagIn, AgentDevice_Key, [MetadataETLVersion],[ClientId]
 					   ,[SecretId],[DefaultForTypeID],[ApiExMainJson],[ApiExColumnsJson]  
                FROM [DataSource] where Entity_Key = @DS_EtryOld_Key and[DataSource_Key] = @DS_DSOLD_Key
-                     SELECT @DS_DSNEW_Key = IDENT_CURRENT('[DataSource]')
+                     SELECT @DS_DSNEW_Key = SCOPE_IDENTITY()
 
                IF @DS_DSOld_Count > 1
                Begin
@@ -638,7 +638,7 @@ namespace ds.tools.lib
 			         4 AS EmailNotificationType
 			FROM [Entity] WHERE Entity_Key = @DS_EtryOld_Key;
 
-			SELECT @DS_EtryNEW_Key = IDENT_CURRENT('[Entity]');
+			SELECT @DS_EtryNEW_Key = SCOPE_IDENTITY();
 
 			INSERT INTO [zEntityAttribute]
 			    ([EntityID],[Entity_Key],[PnLType],[FYrStart_Int2],[CYE_Value],[ReportingDateSelection])
@@ -700,7 +700,7 @@ namespace ds.tools.lib
 			            ,[DelimiterRightChar],[DelimiterTableName],[DelimiterColumnName],[GSpredsheetID],[SchemaName],[MetadataDictionary],GETDATE(),[AuthenticationType],1,AgentDevice_Key,[MetadataETLVersion],[ApiExMainJson],[ApiExColumnsJson]
 			    FROM [DataSource] WHERE Entity_Key = @DS_EtryOld_Key AND [DataSource_Key] = @DS_DSOLD_Key;
 
-			    SELECT @DS_DSNEW_Key = IDENT_CURRENT('[DataSource]');
+			    SELECT @DS_DSNEW_Key = SCOPE_IDENTITY();
 
 			    IF @DS_DSOld_Count > 1
 			    BEGIN
@@ -781,7 +781,7 @@ namespace ds.tools.lib
 				SET s.Name_Statement = d.NewName
 				FROM [Statement] s
 				JOIN Dups d ON d.StatementID = s.StatementID
-				WHERE d.rn > 1;
+				WHERE d.rn > 1 AND s.Entity_Key = @DS_EtryNEW_Key;
 
 				-- StatementColumn — uses mapping to translate StatementIDs
 				IF @MetaDataVersion > 202304300
@@ -898,7 +898,8 @@ namespace ds.tools.lib
             try
             {
                 // entityId is checked when it is not null or empty. Otherwise nameEntity is
-                // checked, and it is compared against the EntityID column too.
+                // checked, and it is compared against the EntityID column too, because the name
+                // checked becomes the new EntityID.
                 string checkName = !string.IsNullOrEmpty(entityId) ? entityId : nameEntity;
                 // When both entityId and nameEntity are null, no uniqueness check runs.
                 bool exists = checkName != null && await MetadataSystemBase.ExecuteScalarAsync(ExistsEntityQuery, strconn,
@@ -907,7 +908,7 @@ namespace ds.tools.lib
 
                 return await MetadataSystemBase.ExecuteReaderAsync(CloneEntityQuery, strconn,
                                     new SqlParameter("@Entity_Key", Entity_Key),
-                                    new SqlParameter("@EntityID", (object)entityId ?? DBNull.Value),
+                                    new SqlParameter("@EntityID", (object)checkName ?? DBNull.Value),
                                     new SqlParameter("@Name_Entity", (object)nameEntity ?? DBNull.Value),
                                     new SqlParameter("@EmailNotificationSubject", (object)emailNotificationSubject ?? DBNull.Value),
                                     new SqlParameter("@EntityEmailUsername", (object)entityEmailUsername ?? DBNull.Value),
@@ -931,7 +932,7 @@ namespace ds.tools.lib
             // These patterns feed the nested Replace calls in order: the bracketed and qualified
             // forms first, then the bare old id, and finally "[[" and "]]" are collapsed. With old
             // "A" and new "B", "[A].[T]" becomes "[[B].[T]" and then "[B].[T]". Likewise "0_A"
-            // becomes "[0_B]".
+            // becomes "[0_B]", and "[0_A].[T]" becomes "[0_B].[T]".
             SqlParameter[] args = new[] {
                 new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() },
                 new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() },
@@ -943,24 +944,27 @@ namespace ds.tools.lib
                 new SqlParameter() { ParameterName = "@DEntity_ID5", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim().Trim() + "].]"},
                 new SqlParameter() { ParameterName = "@Entity_ID0", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "[" + EntityID_New.ToString().Trim() + "]."},
                 new SqlParameter() { ParameterName = "@Entity_ID3", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "[0_" + EntityID_New.ToString().Trim() + "]"},
-                new SqlParameter() { ParameterName = "@Entity_ID4", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() ?? ""},
+                new SqlParameter() { ParameterName = "@Entity_ID4", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "_" + EntityID_New.ToString().Trim()},
                 new SqlParameter() { ParameterName = "@Entity_ID5", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() + "]"}
             };
 
             // The bare @AntEntityID replacement runs after the specific patterns. If it ran first,
-            // it would consume the "A]." and "0_A" forms before they could be bracketed. The outer
-            // "[[" and "]]" collapses undo the doubled brackets that the earlier steps create.
+            // it would consume the "A]." and "0_A" forms before they could be bracketed. When the new
+            // id contains the old one, as "A Clone (7)" does, the bare replacement also hits the new
+            // ids already written, and the step after it sets those back. The outer "[[" and "]]"
+            // collapses undo the doubled brackets that the earlier steps create.
             MetadataSystemBase.ExecuteNonQuery(@"UPDATE [Statement] WITH (ROWLOCK, UPDLOCK) SET [SQLStatement] = 
 						                            Replace(Replace(
 						                            Replace(Replace(
 						                            Replace(Replace(
-						                            Replace(Replace(SQLStatement, 
+						                            Replace(Replace(Replace(SQLStatement, 
 						                            @BaseEntity_ID1,@Entity_ID0),
 						                            @BaseEntity_ID2,@Entity_ID0),
 						                            @BaseEntity_ID3,@Entity_ID3),
 						                            @DEntity_ID4,@Entity_ID4), 
 						                            @DEntity_ID5,@Entity_ID5) , 
 						                            @AntEntityID, @EntityIDx), 
+						                            Replace(@EntityIDx, @AntEntityID, @EntityIDx), @EntityIDx), 
 						                            '[[', '['), 
 						                            ']]', ']') 
 						                            From [Statement]  Where Entity_Key = @Entity_Key; ", strConn, args);
