@@ -6,6 +6,8 @@ using System.Text;
 using DsEtlPlus.DSC;
 using ds.tools.lib;
 using galralix.tools.lib;
+using Microsoft.Data.SqlClient;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -157,6 +159,19 @@ namespace Tools.Tests
             JObject answer = JObject.Parse(DSCViewObject.GetView("Server=tcp:localhost,1;Connect Timeout=2;Encrypt=false", "SELECT 1"));
             Assert.Equal("-1", (string?)answer["Code"]);
             Assert.Matches(@"^\[DS ERROR: DW View 404,\d+\] \S", (string?)answer["JsonReturn"]);
+        }
+
+        [Fact]
+        public void JobProgressNews_ClosedServerThrows()
+        {
+            Assert.Throws<SqlException>(() => new DSJobProgressNews("", "Server=tcp:localhost,1;Connect Timeout=2;Encrypt=false"));
+        }
+
+        [Fact]
+        public void Discover_EntityJsonReadsItsKeys()
+        {
+            EntityStructure? entity = JsonConvert.DeserializeObject<EntityStructure>("{\"entity_key\":7,\"entity_id\":\"ACME\"}");
+            Assert.Equal((7, "ACME"), (entity!.entity_key, entity.entity_id));
         }
     }
 }

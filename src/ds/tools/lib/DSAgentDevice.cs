@@ -63,9 +63,10 @@ namespace ds.tools.lib
         }
         public static bool IsAgentDeviceActive(int entity_Key, int? AgentDevice_Key, string strConn)
         {
-            // Active means the entity link has a LastAssign value.
+            // Active means the entity link has a LastAssign value; a null device key is written as
+            // NULL and matches no link.
             string myExecuteScalarSQL = $@"SELECT CASE WHEN (LastAssign is null) THEN 0  ELSE 1  END as IsActive  
-								FROM [EntityAgentDevice] Where Entity_Key = {entity_Key} and AgentDevice_Key = {AgentDevice_Key};";
+								FROM [EntityAgentDevice] Where Entity_Key = {entity_Key} and AgentDevice_Key = {AgentDevice_Key?.ToString() ?? "NULL"};";
             try
             {
                 return (MetadataSystemBase.ExecuteScalar(myExecuteScalarSQL, strConn) == 1);

@@ -9,7 +9,7 @@ namespace ds.tools.lib
     {
         [JsonProperty(PropertyName = "entity_key")]
         public int entity_key { get; set; }
-        [JsonProperty(PropertyName = "entiy_id")]
+        [JsonProperty(PropertyName = "entity_id")]
         public string entity_id { get; set; }
         [JsonProperty(PropertyName = "user_name")]
         public string user_name { get; set; }

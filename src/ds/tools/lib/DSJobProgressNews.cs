@@ -17,7 +17,7 @@ namespace ds.tools.lib
 
         public DSJobProgressNews(string query, string _connStr)
         {
-            this.id = DateTime.Now.Millisecond;
+            this.id = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             this.type = "Event";
             this.name = "JobProgressNews";
             this.data = new DSWebSocketControl();
@@ -80,6 +80,7 @@ namespace ds.tools.lib
             }
             catch (Exception)
             {
+                throw;
             }
 
             return this;
