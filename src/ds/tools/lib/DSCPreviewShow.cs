@@ -23,8 +23,7 @@ namespace ds.tools.lib
         {
 
             // Serializes the table as a JSON array of row objects, without indentation.
-            var gpd = JsonConvert.SerializeObject(dataTable, Formatting.None);
-            return gpd;
+            return JsonConvert.SerializeObject(dataTable, Formatting.None);
         }
         /// <summary>
         /// Irá converter um string json para System.Data.DataTable
@@ -142,7 +141,7 @@ namespace ds.tools.lib
                                                 // text, which decides the identifier quoting:
                                                 // backticks, double quotes, or brackets removed by
                                                 // DSUnBracket.
-                                                if (connection.ServerVersion.ToString().ToLower().Contains("mongo") || connection.ServerVersion.ToString().ToLower().Contains("simba"))
+                                                if (connection.ServerVersion.ToLower().Contains("mongo") || connection.ServerVersion.ToLower().Contains("simba"))
                                                 {
                                                     query = query.Replace("[", "`").Replace("]", "`");
                                                 }
@@ -328,12 +327,11 @@ namespace ds.tools.lib
                         // Brackets become double quotes and TOP(n) becomes LIMIT n before
                         // DSUnBracket runs on the result.
                         query = AdjustQueryForDbType(query, dbType);
-                        var strConnPostgres = connectionString;
-                        if (!string.IsNullOrEmpty(strConnPostgres))
+                        if (!string.IsNullOrEmpty(connectionString))
                         {
                             try
                             {
-                                using (NpgsqlConnection connection = new NpgsqlConnection(strConnPostgres))
+                                using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
                                 {
                                     connection.Open();
                                     using (NpgsqlCommand command = new NpgsqlCommand(DSToolkitBase.DSUnBracket(query, false), connection))
@@ -358,12 +356,11 @@ namespace ds.tools.lib
                     case DataSource_Type.MYSQL:
                     case DataSource_Type.MARIADB:
                         query = AdjustQueryForDbType(query, dbType);
-                        var strConnMariaDB = connectionString;
-                        if (!string.IsNullOrEmpty(strConnMariaDB))
+                        if (!string.IsNullOrEmpty(connectionString))
                         {
                             try
                             {
-                                using (MySqlConnection connection = new MySqlConnection(strConnMariaDB))
+                                using (MySqlConnection connection = new MySqlConnection(connectionString))
                                 {
                                     connection.Open();
                                     using (MySqlCommand command = new MySqlCommand(query, connection))
@@ -385,14 +382,13 @@ namespace ds.tools.lib
                     #region ORACLE
                     case DataSource_Type.ORACLE:
                         query = AdjustQueryForDbType(query, dbType);
-                        var strConnOracle = connectionString;
-                        if (!string.IsNullOrEmpty(strConnOracle))
+                        if (!string.IsNullOrEmpty(connectionString))
                         {
                             try
                             {
                                 // The connection is not opened here; the adapter opens and closes
                                 // it during Fill.
-                                using (OracleConnection connection = new OracleConnection(strConnOracle))
+                                using (OracleConnection connection = new OracleConnection(connectionString))
                                 {
                                     using (OracleCommand command = new OracleCommand(DSToolkitBase.DSUnBracket(query, false), connection))
                                     {
@@ -570,7 +566,7 @@ namespace ds.tools.lib
             if (Regex.IsMatch(query, pattern, RegexOptions.IgnoreCase))
             {
                 return Regex.Replace(query, pattern, match =>
-                    int.Parse(match.Groups[1].Value) > 100 ? $"TOP({100})" : match.Value, RegexOptions.IgnoreCase);
+                    int.Parse(match.Groups[1].Value) > 100 ? "TOP(100)" : match.Value, RegexOptions.IgnoreCase);
             }
             else if (query.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
             {
