@@ -109,9 +109,8 @@ namespace ds.tools.lib
             try
             {
                 agentKey = int.Parse(Load_Device["AgentDevice_Key"].ToString());
-                int user_Key = int.Parse(Load_Device["User_Key"].ToString());
                 oDeviceDetail.AgentDevice_Key = agentKey;
-                oDeviceDetail.User_Key = user_Key;
+                oDeviceDetail.User_Key = int.Parse(Load_Device["User_Key"].ToString());
                 oDeviceDetail.ExePath = Load_Device["ExePath"].ToString();
                 oDeviceDetail.NetworkPath = Load_Device["NetworkPath"].ToString();
                 oDeviceDetail.AgentType = Load_Device["AgentType"].ToString();

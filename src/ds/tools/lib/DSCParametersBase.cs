@@ -90,9 +90,7 @@ namespace ds.tools.lib
             DSCP_WTS_Password = string.Empty;
             // The wait time starts five minutes in the past, e.g. 10:00:00.000 becomes "yyyy-MM-dd
             // 09:55:00.000", so a check against it is already satisfied at start.
-            var softDelta = DateTime.Now;
-            softDelta = softDelta.AddMinutes(- 5);
-            DSCP_Login_WaitTime = softDelta.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            DSCP_Login_WaitTime = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss.fff");
             // Numeric settings default to the string "0", not empty, so callers parsing them as
             // integers get zero.
             DSCP_Login_Count = "0";
@@ -119,7 +117,7 @@ namespace ds.tools.lib
         {
             // Stays null if the file is missing, unreadable or cannot be decrypted, which the next
             // block treats as failure.
-            dynamic poJson = null;
+            string? poJson = null;
             // Starts from defaults so every failure path below still returns a usable object.
             var gpd = new DSCParametersBase(pathDirectoryWork);
 
