@@ -23,19 +23,17 @@ namespace galralix.tools.lib
 
         public static string GetView(string connectionString, string query, int TTimeout = 0)
         {
-            List<DSCViewObject> dSCViewObjects = new List<DSCViewObject>();
-            // startTime is recorded but never read.
-            DateTime startTime = DateTime.Now;
+            List<DSCViewObject> viewObjects = new List<DSCViewObject>();
 
             try
             {
                 try
                 {
-                    using (SqlConnection connMySQL = new SqlConnection(connectionString))
+                    using (SqlConnection connection = new SqlConnection(connectionString))
                     {
-                        connMySQL.Open();
+                        connection.Open();
 
-                        using (SqlCommand command = new SqlCommand(query, connMySQL))
+                        using (SqlCommand command = new SqlCommand(query, connection))
                         {
                             // A timeout of 0 means the command waits indefinitely.
                             command.CommandTimeout = TTimeout;
@@ -51,12 +49,12 @@ namespace galralix.tools.lib
                                         UpdateAt = DateTime.Parse(datareader["updateat"].ToString()),
                                     };
 
-                                    dSCViewObjects.Add(viewObject);
+                                    viewObjects.Add(viewObject);
                                 }
 
                                 // An empty result is reported as an error JSON rather than as an
                                 // empty array, so callers must check for the error shape.
-                                if (dSCViewObjects.Count == 0)
+                                if (viewObjects.Count == 0)
                                 {
                                     return GetJsonError(new Exception("No records found"));
                                 }
@@ -69,8 +67,7 @@ namespace galralix.tools.lib
                     return GetJsonError(ex);
                 }
 
-                string jsonData = JsonConvert.SerializeObject(dSCViewObjects);
-                return jsonData;
+                return JsonConvert.SerializeObject(viewObjects);
             }
             catch (Exception ex)
             {
@@ -92,15 +89,13 @@ namespace galralix.tools.lib
 
         public static string CreateReturnJson(string viewname, string schemaname, string viewdefinition, DateTime updateat)
         {
-            var jsonData = JsonConvert.SerializeObject(new DSCViewObject
+            return JsonConvert.SerializeObject(new DSCViewObject
             {
                 ViewName = viewname,
                 SchemaName = schemaname,
                 ViewDefinition = viewdefinition,
                 UpdateAt = updateat
             });
-
-            return jsonData;
         }
 
     }

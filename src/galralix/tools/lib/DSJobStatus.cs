@@ -48,16 +48,16 @@ namespace galralix.tools.lib
                     return "          Commad Line(WTS)";
                 }
 
-                string[] statuJob = label.Split(' ');
+                string[] statusJob = label.Split(' ');
 
                 StringBuilder sb = new StringBuilder();
 
                 string labelState = "";
-                if (statuJob[1] == "S")
+                if (statusJob[1] == "S")
                 {
                     labelState = "Stopping";
                 }
-                else if (statuJob[1] == "E")
+                else if (statusJob[1] == "E")
                 {
                     labelState = "Executing";
                 }
@@ -66,9 +66,9 @@ namespace galralix.tools.lib
                     labelState = "Ready";
                 }
 
-                sb.AppendLine("          Job Situation: " + (statuJob[0] == "E" ? "Enabled" : "Disabled"));
+                sb.AppendLine("          Job Situation: " + (statusJob[0] == "E" ? "Enabled" : "Disabled"));
                 sb.AppendLine("          Current Action: " + labelState);
-                sb.AppendLine("          Agent Status: " + (statuJob[2] == "T" ? "Online" : "Offline"));
+                sb.AppendLine("          Agent Status: " + (statusJob[2] == "T" ? "Online" : "Offline"));
 
                 return sb.ToString();
             }
@@ -96,9 +96,7 @@ namespace galralix.tools.lib
                 // A pending kill PID overrides the protocol status and shows the job as stopping.
                 if (!string.IsNullOrEmpty(jobstatus.End_This_PID))
                 {
-                    {
-                        labelState = "S";
-                    }
+                    labelState = "S";
                 }
                 else
                     switch (jobstatus.StatusAgentProtocol)
@@ -365,9 +363,7 @@ namespace galralix.tools.lib
         /// </summary>
         private static int GetDefaultAgent(string connectionString, int entityKey)
         {
-            var jobAgentMaster = MetadataSystemBase.ExecuteScalar($@"SELECT [AgentDevice_Key] FROM [EntityAgentDevice] WHERE [Entity_Key]={entityKey} AND [IsDefault]=1;", connectionString);
-
-            return jobAgentMaster;
+            return MetadataSystemBase.ExecuteScalar($@"SELECT [AgentDevice_Key] FROM [EntityAgentDevice] WHERE [Entity_Key]={entityKey} AND [IsDefault]=1;", connectionString);
         }
     }
 }

@@ -56,15 +56,8 @@ namespace galralix.tools.lib
             string etlEx = viewObj.SQLETL.TrimEnd(';');
             string dwEx = viewObj.SQLDW.TrimEnd(';');
 
-            bool isEqual = true;
-
             // SQL比較
-            if (isEqual)
-            {
-                isEqual = etlEx.Equals(dwEx);
-            }
-
-            return isEqual;
+            return etlEx.Equals(dwEx);
         }
     }
 }
