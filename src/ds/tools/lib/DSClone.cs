@@ -869,24 +869,19 @@ namespace ds.tools.lib
         /// </summary>
         public static async Task<DataTable> CloneDatabaseAsync(int Entity_Key, int DataSource_Key, string name, string strconn)
         {
-            try
-            {
-                // The check is skipped for a null name, because no supplied name can collide. A
-                // row found by the query is read as a non-zero scalar.
-                bool exists = name != null && await MetadataSystemBase.ExecuteScalarAsync(ExistsDataSourceQuery, strconn,
-                                new SqlParameter("@Clone_Name", name),
-                                new SqlParameter("@Entity_Key", Entity_Key)) != 0;
-                // HttpRequestException carries the message "Name must be unique." to the caller.
-                // In that case nothing has been written.
-                if (exists) throw new HttpRequestException("Name must be unique.");
+            // The check is skipped for a null name, because no supplied name can collide. A
+            // row found by the query is read as a non-zero scalar.
+            bool exists = name != null && await MetadataSystemBase.ExecuteScalarAsync(ExistsDataSourceQuery, strconn,
+                            new SqlParameter("@Clone_Name", name),
+                            new SqlParameter("@Entity_Key", Entity_Key)) != 0;
+            // HttpRequestException carries the message "Name must be unique." to the caller.
+            // In that case nothing has been written.
+            if (exists) throw new HttpRequestException("Name must be unique.");
 
-                return await MetadataSystemBase.ExecuteReaderAsync(CloneDataBaseQuery, strconn,
-                                    new SqlParameter("@Entity_Key", Entity_Key),
-                                    new SqlParameter("@DataSource_Key", DataSource_Key),
-                                    new SqlParameter("@Clone_Name", (object)name ?? DBNull.Value));
-            }
-            catch { throw; }
-
+            return await MetadataSystemBase.ExecuteReaderAsync(CloneDataBaseQuery, strconn,
+                                new SqlParameter("@Entity_Key", Entity_Key),
+                                new SqlParameter("@DataSource_Key", DataSource_Key),
+                                new SqlParameter("@Clone_Name", (object)name ?? DBNull.Value));
         }
 
         public static async Task<DataTable> CloneEntityAsync(int Entity_Key, string strconn,
@@ -895,36 +890,31 @@ namespace ds.tools.lib
                                                               string emailNotification = null, string etlLicense = null,
                                                               int? userLockKey = null, string phone = null, int? enabled = null)
         {
-            try
-            {
-                // entityId is checked when it is not null or empty. Otherwise nameEntity is
-                // checked, and it is compared against the EntityID column too, because the name
-                // checked becomes the new EntityID.
-                string checkName = !string.IsNullOrEmpty(entityId) ? entityId : nameEntity;
-                // When both entityId and nameEntity are null, no uniqueness check runs.
-                bool exists = checkName != null && await MetadataSystemBase.ExecuteScalarAsync(ExistsEntityQuery, strconn,
-                                new SqlParameter("@Clone_Name", checkName)) != 0;
-                if (exists) throw new HttpRequestException("Name must be unique.");
+            // entityId is checked when it is not null or empty. Otherwise nameEntity is
+            // checked, and it is compared against the EntityID column too, because the name
+            // checked becomes the new EntityID.
+            string checkName = !string.IsNullOrEmpty(entityId) ? entityId : nameEntity;
+            // When both entityId and nameEntity are null, no uniqueness check runs.
+            bool exists = checkName != null && await MetadataSystemBase.ExecuteScalarAsync(ExistsEntityQuery, strconn,
+                            new SqlParameter("@Clone_Name", checkName)) != 0;
+            if (exists) throw new HttpRequestException("Name must be unique.");
 
-                return await MetadataSystemBase.ExecuteReaderAsync(CloneEntityQuery, strconn,
-                                    new SqlParameter("@Entity_Key", Entity_Key),
-                                    new SqlParameter("@EntityID", (object)checkName ?? DBNull.Value),
-                                    new SqlParameter("@Name_Entity", (object)nameEntity ?? DBNull.Value),
-                                    new SqlParameter("@EmailNotificationSubject", (object)emailNotificationSubject ?? DBNull.Value),
-                                    new SqlParameter("@EntityEmailUsername", (object)entityEmailUsername ?? DBNull.Value),
-                                    new SqlParameter("@EmailNotification", (object)emailNotification ?? DBNull.Value),
-                                    new SqlParameter("@ETL_License", (object)etlLicense ?? DBNull.Value),
-                                    new SqlParameter("@User_lock_Key", (object)userLockKey ?? DBNull.Value),
-                                    new SqlParameter("@Phone", (object)phone ?? DBNull.Value),
-                                    new SqlParameter("@Enabled", (object)enabled ?? DBNull.Value));
-            }
-            catch { throw; }
-
+            return await MetadataSystemBase.ExecuteReaderAsync(CloneEntityQuery, strconn,
+                                new SqlParameter("@Entity_Key", Entity_Key),
+                                new SqlParameter("@EntityID", (object)checkName ?? DBNull.Value),
+                                new SqlParameter("@Name_Entity", (object)nameEntity ?? DBNull.Value),
+                                new SqlParameter("@EmailNotificationSubject", (object)emailNotificationSubject ?? DBNull.Value),
+                                new SqlParameter("@EntityEmailUsername", (object)entityEmailUsername ?? DBNull.Value),
+                                new SqlParameter("@EmailNotification", (object)emailNotification ?? DBNull.Value),
+                                new SqlParameter("@ETL_License", (object)etlLicense ?? DBNull.Value),
+                                new SqlParameter("@User_lock_Key", (object)userLockKey ?? DBNull.Value),
+                                new SqlParameter("@Phone", (object)phone ?? DBNull.Value),
+                                new SqlParameter("@Enabled", (object)enabled ?? DBNull.Value));
         }
 
         /// <summary>
         /// Rewrites references to the old EntityID inside every SQLStatement of the given entity.
-        /// EntityID_Old and EntityID_New must be non-null, because ToString() is called on them.
+        /// EntityID_Old and EntityID_New must be non-null, because Trim() is called on them.
         /// Both are trimmed before use.
         /// </summary>
         public static async Task ReplaceStatementsAsync(string EntityID_Old, string EntityID_New, int Entity_Key, string strConn)
@@ -934,18 +924,18 @@ namespace ds.tools.lib
             // "A" and new "B", "[A].[T]" becomes "[[B].[T]" and then "[B].[T]". Likewise "0_A"
             // becomes "[0_B]", and "[0_A].[T]" becomes "[0_B].[T]".
             SqlParameter[] args = new[] {
-                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = System.Data.SqlDbType.Int, Value = string.IsNullOrEmpty(Entity_Key.ToString()) ? (int)-1 : int.Parse(Entity_Key.ToString()) },
-                new SqlParameter() { ParameterName = "@BaseEntity_ID1", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() + "]." },
-                new SqlParameter() { ParameterName = "@BaseEntity_ID2", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() + "."},
-                new SqlParameter() { ParameterName = "@BaseEntity_ID3", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "0_" + EntityID_Old.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@DEntity_ID4", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "_[" + EntityID_New.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@DEntity_ID5", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim().Trim() + "].]"},
-                new SqlParameter() { ParameterName = "@Entity_ID0", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "[" + EntityID_New.ToString().Trim() + "]."},
-                new SqlParameter() { ParameterName = "@Entity_ID3", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "[0_" + EntityID_New.ToString().Trim() + "]"},
-                new SqlParameter() { ParameterName = "@Entity_ID4", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = "_" + EntityID_New.ToString().Trim()},
-                new SqlParameter() { ParameterName = "@Entity_ID5", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() + "]"}
+                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.Trim() },
+                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_New.Trim() },
+                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = SqlDbType.Int, Value = Entity_Key },
+                new SqlParameter() { ParameterName = "@BaseEntity_ID1", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.Trim() + "]." },
+                new SqlParameter() { ParameterName = "@BaseEntity_ID2", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.Trim() + "."},
+                new SqlParameter() { ParameterName = "@BaseEntity_ID3", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = "0_" + EntityID_Old.Trim() },
+                new SqlParameter() { ParameterName = "@DEntity_ID4", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = "_[" + EntityID_New.Trim() },
+                new SqlParameter() { ParameterName = "@DEntity_ID5", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_New.Trim() + "].]"},
+                new SqlParameter() { ParameterName = "@Entity_ID0", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = "[" + EntityID_New.Trim() + "]."},
+                new SqlParameter() { ParameterName = "@Entity_ID3", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = "[0_" + EntityID_New.Trim() + "]"},
+                new SqlParameter() { ParameterName = "@Entity_ID4", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = "_" + EntityID_New.Trim()},
+                new SqlParameter() { ParameterName = "@Entity_ID5", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_New.Trim() + "]"}
             };
 
             // The bare @AntEntityID replacement runs after the specific patterns. If it ran first,
@@ -977,9 +967,9 @@ namespace ds.tools.lib
         public static async Task ReplaceNameEntityAsync(string EntityID_Old, string EntityID_New, int Entity_Key, string strConn)
         {
             SqlParameter[] args = new[] {
-                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = System.Data.SqlDbType.Int, Value = string.IsNullOrEmpty(Entity_Key.ToString()) ? (int)-1 : int.Parse(Entity_Key.ToString()) }};
+                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.Trim() },
+                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_New.Trim() },
+                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = SqlDbType.Int, Value = Entity_Key }};
 
             // Both columns receive the same value, so afterwards the entity's name and identifier
             // are equal.
@@ -994,9 +984,9 @@ namespace ds.tools.lib
         public static async Task ReplaceEntityIDJobAsync(string EntityID_Old, string EntityID_New, int Entity_Key, string strConn)
         {
             SqlParameter[] args = new[] {
-                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = System.Data.SqlDbType.NVarChar, Size = 200, Value = EntityID_New.ToString().Trim() },
-                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = System.Data.SqlDbType.Int, Value = string.IsNullOrEmpty(Entity_Key.ToString()) ? (int)-1 : int.Parse(Entity_Key.ToString()) }};
+                new SqlParameter() { ParameterName = "@AntEntityID", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_Old.Trim() },
+                new SqlParameter() { ParameterName = "@EntityIDx", SqlDbType = SqlDbType.NVarChar, Size = 200, Value = EntityID_New.Trim() },
+                new SqlParameter() { ParameterName = "@Entity_Key", SqlDbType = SqlDbType.Int, Value = Entity_Key }};
 
             MetadataSystemBase.ExecuteNonQuery(@"UPDATE [Job] WITH (ROWLOCK, UPDLOCK) SET [EntityID] = @EntityIDx From [Job]  Where Entity_Key = @Entity_Key;", strConn, args);
         }
