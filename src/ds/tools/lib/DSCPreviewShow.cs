@@ -19,6 +19,11 @@ namespace ds.tools.lib
     /// </summary>
     public class DSCPreviewShow
     {
+        /// <summary>
+        /// TOP(n) as the metadata queries write it; group 1 is n.
+        /// </summary>
+        private const string TopParenthesized = @"\bTOP\s*\(\s*(\d+)\s*\)";
+
         public static string DataTableToJson(DataTable dataTable)
         {
 
@@ -102,7 +107,7 @@ namespace ds.tools.lib
                     case DataSource_Type.ODBC:
                         // The ODBC rewrite takes TOP(n) out; n, or else 100, is the limit of the
                         // TOP prefix added below, which the retry loop then adjusts.
-                        Match odbcTop = Regex.Match(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
+                        Match odbcTop = Regex.Match(query, TopParenthesized, RegexOptions.IgnoreCase);
                         string limit = odbcTop.Success ? odbcTop.Groups[1].Value : "100";
                         query = AdjustQueryForDbType(query, dbType);
 
@@ -510,7 +515,7 @@ namespace ds.tools.lib
                     return query;
 
                 case DataSource_Type.ACCESS:
-                    return Regex.Replace(query, @"\bTOP\s*\(\s*(\d+)\s*\)", match => $"TOP {match.Groups[1].Value}", RegexOptions.IgnoreCase);
+                    return Regex.Replace(query, TopParenthesized, match => $"TOP {match.Groups[1].Value}", RegexOptions.IgnoreCase);
 
 
                 case DataSource_Type.EXCEL:
@@ -551,7 +556,7 @@ namespace ds.tools.lib
         /// </summary>
         private static string MoveTopToLimit(string query, string form = "{0} LIMIT {1}")
         {
-            Match top = Regex.Match(query, @"\bTOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
+            Match top = Regex.Match(query, TopParenthesized, RegexOptions.IgnoreCase);
             return top.Success ? string.Format(form, query.Remove(top.Index, top.Length), top.Groups[1].Value) : query;
         }
 
